@@ -140,11 +140,8 @@ public class Server : MonoBehaviour {
             byte [] tmp = new byte[1];
                 
             socket.Blocking = false;
-            int l = socket.Send(tmp, 0, SocketFlags.None);
-            if (l==0)
-                retVal = false;
-            else
-                retVal = true;
+            socket.Send(tmp, 0, SocketFlags.None);
+            retVal = true;
         }
         catch (SocketException e)
         {
@@ -222,8 +219,8 @@ public class Server : MonoBehaviour {
                     catch (SocketException e) {
                         Debug.Log(e.StackTrace);
                         Debug.Log(e.NativeErrorCode + " " + e.Message);
-                        if (e.NativeErrorCode.Equals (10054) || 
-                            e.NativeErrorCode.Equals (10058)) {
+                        if (e.SocketErrorCode == SocketError.ConnectionReset || 
+                            e.SocketErrorCode == SocketError.Shutdown) {
                             o.Close();
                             theServer.m_ByteBuffer.RemoveAt(m_Connections.IndexOf (o));
                             theServer.m_Connections.Remove (o);                     
@@ -251,7 +248,7 @@ public class Server : MonoBehaviour {
                     }
                 }
                 catch (SocketException e) {
-                    if (e.NativeErrorCode.Equals (10054) || e.NativeErrorCode.Equals (10058)) {
+                    if (e.SocketErrorCode == SocketError.ConnectionReset || e.SocketErrorCode == SocketError.Shutdown) {
                         o.Close();
                         theServer.m_ByteBuffer.RemoveAt(m_Connections.IndexOf (o));
                         theServer.m_Connections.Remove (o);                         
