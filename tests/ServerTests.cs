@@ -122,7 +122,8 @@ public class ServerTests : IDisposable {
     }
 
     [Fact]
-    public void Drops_reset_clients_and_serves_the_others () {
+    public void Drops_reset_and_closed_clients_and_serves_the_others () {
+        TcpClient closed = Connect ();
         using TcpClient kept = Connect ();
         Reset (Connect ());
         for (int i = 0; i < 5; i++)
@@ -131,7 +132,18 @@ public class ServerTests : IDisposable {
         Frame ();
         Assert.Equal ("still here", Read (kept));
 
+        Read (closed);
+        closed.Close ();
+        Thread.Sleep (50);
+        foreach (string m in new[] { "a", "b", "c", "d" })
+            Server.PutMessage (m);
+        Frame ();
+        Assert.Equal ("abcd", Read (kept));
+
         Reset (kept);
+        Assert.True (FramesUntil (() => !Server.Connected ()));
+        Connect ().Close ();
+        Assert.True (Server.Connected ());
         Assert.True (FramesUntil (() => !Server.Connected ()));
     }
 

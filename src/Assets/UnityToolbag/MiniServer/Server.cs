@@ -49,7 +49,8 @@ public class Server : MonoBehaviour {
 
     void OnDisable() {
         if (m_Socket != null) {
-            m_Socket.Shutdown (SocketShutdown.Both);
+            if (m_Socket.Connected)
+                m_Socket.Shutdown (SocketShutdown.Both);
             m_Socket.Close ();
             m_Socket = null;
         }
@@ -57,7 +58,8 @@ public class Server : MonoBehaviour {
 
     void Cleanup() {
         if (m_Socket != null) {
-            m_Socket.Shutdown (SocketShutdown.Both);
+            if (m_Socket.Connected)
+                m_Socket.Shutdown (SocketShutdown.Both);
             m_Socket.Close ();
             m_Socket = null;
         }
@@ -213,7 +215,7 @@ public class Server : MonoBehaviour {
                         if (o.Connected) {
                             o.Send (SendBuffer);
                         } else {
-                            break;
+                            continue;
                         }
                     }
                     catch (SocketException e) {
@@ -241,6 +243,8 @@ public class Server : MonoBehaviour {
                         buffer = new byte[512];
                         pBuffer = (ArrayList)m_ByteBuffer[ m_Connections.IndexOf(o) ];
                         int bytesRead = o.Receive (buffer);
+                        if (bytesRead == 0)
+                            throw new SocketException ((int)SocketError.Shutdown);
                         if (buffer[0] != 0x00) {
                             for (int i=0; i < bytesRead; i++)
                                 pBuffer.Add(buffer[i]);
