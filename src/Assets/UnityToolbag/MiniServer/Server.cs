@@ -188,11 +188,11 @@ public class Server : MonoBehaviour {
 
         if (m_Connections.Count > 1) {
             ArrayList tmpSockets = new ArrayList (m_Connections);
-            foreach (Socket mSocket in tmpSockets) {
-                if (!isConnected(mSocket)) {
-                    mSocket.Close();
-                    theServer.m_ByteBuffer.RemoveAt(m_Connections.IndexOf (mSocket));
-                    theServer.m_Connections.Remove (mSocket);
+            foreach (Socket connection in tmpSockets) {
+                if (!isConnected(connection)) {
+                    connection.Close();
+                    theServer.m_ByteBuffer.RemoveAt(m_Connections.IndexOf (connection));
+                    theServer.m_Connections.Remove (connection);
                     if (debug)
                         Debug.Log ("Removing closed sockets from the list");
                 }
