@@ -205,8 +205,8 @@ public class Server : MonoBehaviour {
             Socket.Select (null, listWrite, null, 1000 * 1);
 
             while (theServer.m_sBuffer.Count > 0) {
-                SendBuffer = new Byte[((string)theServer.m_sBuffer[0]).Length];
                 sBuffer = (string)theServer.m_sBuffer[0];
+                SendBuffer = new Byte[sBuffer.Length];
                 for (int i = 0;i < SendBuffer.Length; i++)
                     SendBuffer[i] = (byte)sBuffer[i];
 
@@ -260,12 +260,7 @@ public class Server : MonoBehaviour {
                 }
                 while (pBuffer != null && pBuffer.Count > 0) {
                     ArrayList Buf = new ArrayList (pBuffer);
-                    int bufCount = Buf.Count;
-
-                    if (Buf.Count != bufCount)
-                        Debug.Log("Bug");
-                       
-                    pBuffer.RemoveRange(0, bufCount);
+                    pBuffer.RemoveRange(0, Buf.Count);
 
                     buffer = (byte [])Buf.ToArray(typeof(byte));
                     readString = "";
